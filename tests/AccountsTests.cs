@@ -30,6 +30,14 @@ namespace Seltevel.Launcher
             File.WriteAllText(store.Path, json.Replace('\'', '"'));
         }
 
+        // Adds an account that must be accepted and gives its number.
+        private int Added(string login, string password)
+        {
+            int nr;
+            Assert.Null(store.Add(login, password, out nr));
+            return nr;
+        }
+
         private static string Decrypt(string stored)
         {
             byte[] entropy = (byte[])typeof(Accounts).GetField("Entropy", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
@@ -39,6 +47,14 @@ namespace Seltevel.Launcher
         private const string Stored = "{'plaetze':[{'nr':3,'login':'carol','name':'Carol'}," +
             "{'nr':1,'login':'Alice','name':'Main','passwort':'x','region':2,'server':3,'kanal':1,'figur':4,'figur_name':'Hero','zuletzt':'then'}]}";
 
+        // Number 1 of Stored: the fields that a replacing Add and Touch keep.
+        private static readonly object[] Alice = { "Alice", "Main", 2, 3, 1, 4, "Hero" };
+
+        private static object[] Kept(Account a)
+        {
+            return new object[] { a.Login, a.Name, a.Region, a.Server, a.Channel, a.CharacterSlot, a.CharacterName };
+        }
+
         [Fact]
         public void Load_ListsAccountsInNumberOrder()
         {
@@ -46,8 +62,8 @@ namespace Seltevel.Launcher
             List<Account> accounts = store.Load();
             Assert.Equal(new[] { 1, 3 }, accounts.ConvertAll(a => a.Nr));
             Account a1 = accounts[0];
-            Assert.Equal(new object[] { "Alice", "Main", "x", 2, 3, 1, 4, "Hero", "then" },
-                new object[] { a1.Login, a1.Name, a1.Protected, a1.Region, a1.Server, a1.Channel, a1.CharacterSlot, a1.CharacterName, a1.LastUsed });
+            Assert.Equal(Alice, Kept(a1));
+            Assert.Equal(new[] { "x", "then" }, new[] { a1.Protected, a1.LastUsed });
         }
 
         [Fact]
@@ -78,11 +94,8 @@ namespace Seltevel.Launcher
         public void Add_StoresEncryptedPasswordUnderSmallestFreeNumber()
         {
             Save(Stored);
-            int nr;
-            Assert.Null(store.Add("  bob ", "secret", out nr));
-            Assert.Equal(2, nr);
-            Assert.Null(store.Add("dave", "pw", out nr));
-            Assert.Equal(4, nr);
+            Assert.Equal(2, Added("  bob ", "secret"));
+            Assert.Equal(4, Added("dave", "pw"));
             Account bob = store.Load()[1];
             Assert.Equal(new[] { "bob", "bob" }, new[] { bob.Login, bob.Name });
             Assert.NotEqual("secret", bob.Protected);
@@ -100,7 +113,7 @@ namespace Seltevel.Launcher
                 Assert.Equal("Enter your password.", store.Add("a", password, out nr));
             Assert.Empty(store.Load());
 
-            Assert.Null(store.Add(" " + thirty + " ", thirty, out nr));
+            Added(" " + thirty + " ", thirty);
             Directory.CreateDirectory(store.Path + ".new");
             Assert.Equal("The account list could not be saved.", store.Add("b", "pw", out nr));
             Assert.Single(store.Load());
@@ -110,10 +123,9 @@ namespace Seltevel.Launcher
         public void Add_FullListTakesOnlyKnownLogins()
         {
             int nr;
-            for (int i = 1; i <= Accounts.Max; i++) Assert.Null(store.Add("user" + i, "pw", out nr));
+            for (int i = 1; i <= Accounts.Max; i++) Added("user" + i, "pw");
             Assert.Equal("All 6 places are taken. Remove an account first.", store.Add("user7", "pw", out nr));
-            Assert.Null(store.Add("USER3", "new", out nr));
-            Assert.Equal(3, nr);
+            Assert.Equal(3, Added("USER3", "new"));
             Assert.Equal(Accounts.Max, store.Load().Count);
         }
 
@@ -121,14 +133,12 @@ namespace Seltevel.Launcher
         public void Add_SameLoginInOtherCaseOnlyChangesPassword()
         {
             Save(Stored);
-            int nr;
-            Assert.Null(store.Add("ALICE", "new", out nr));
-            Assert.Equal(1, nr);
+            Assert.Equal(1, Added("ALICE", "new"));
             List<Account> accounts = store.Load();
             Assert.Equal(2, accounts.Count);
             Account a1 = accounts[0];
-            Assert.Equal(new object[] { "Alice", "Main", 2, 3, 1, 4, "Hero", "then" },
-                new object[] { a1.Login, a1.Name, a1.Region, a1.Server, a1.Channel, a1.CharacterSlot, a1.CharacterName, a1.LastUsed });
+            Assert.Equal(Alice, Kept(a1));
+            Assert.Equal("then", a1.LastUsed);
             Assert.Equal("new", Decrypt(a1.Protected));
         }
 
@@ -139,9 +149,7 @@ namespace Seltevel.Launcher
             store.Remove(1);
             store.Remove(5);
             Assert.Equal(new[] { 3 }, store.Load().ConvertAll(a => a.Nr));
-            int nr;
-            Assert.Null(store.Add("erin", "pw", out nr));
-            Assert.Equal(1, nr);
+            Assert.Equal(1, Added("erin", "pw"));
         }
 
         [Fact]
@@ -157,8 +165,8 @@ namespace Seltevel.Launcher
             DateTime used = DateTime.Parse(a1.LastUsed, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             Assert.Equal(DateTimeKind.Utc, used.Kind);
             Assert.InRange(used, before, DateTime.UtcNow);
-            Assert.Equal(new object[] { "Alice", "Main", "x", 2, 3, 1, 4, "Hero" },
-                new object[] { a1.Login, a1.Name, a1.Protected, a1.Region, a1.Server, a1.Channel, a1.CharacterSlot, a1.CharacterName });
+            Assert.Equal(Alice, Kept(a1));
+            Assert.Equal("x", a1.Protected);
             Assert.Null(accounts[1].LastUsed);
         }
     }
