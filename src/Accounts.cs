@@ -37,6 +37,10 @@ namespace Seltevel.Launcher
         // Datei konten.json im Ordner Kebab2 unter %APPDATA%.
         public readonly string Path;
 
+        // Set by Load when konten.json exists but could not be read, so that Write does not save
+        // the empty or partial list over it.
+        private bool unreadable;
+
         public Accounts()
         {
             Path = System.IO.Path.Combine(
@@ -50,6 +54,7 @@ namespace Seltevel.Launcher
         public List<Account> Load()
         {
             List<Account> accounts = new List<Account>();
+            unreadable = false;
             try
             {
                 if (!File.Exists(Path)) return accounts;
@@ -88,6 +93,7 @@ namespace Seltevel.Launcher
             catch (Exception)
             {
                 // Eine leere, gekürzte oder von Hand geänderte Datei ergibt keine Plätze.
+                unreadable = true;
             }
             // Sorting happens after the catch, so rows read before a failure are still returned in
             // number order.
@@ -181,6 +187,7 @@ namespace Seltevel.Launcher
 
         private bool Write(List<Account> list)
         {
+            if (unreadable) return false;
             try
             {
                 List<object> entries = new List<object>();

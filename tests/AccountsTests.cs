@@ -113,6 +113,12 @@ namespace Seltevel.Launcher
                 Assert.Equal("Enter your password.", store.Add("a", password, out nr));
             Assert.Empty(store.Load());
 
+            // An unreadable file is left as it is, not saved over with an empty list.
+            Save("{'plaetze':[{'nr':1,'login':'a'}");
+            Assert.Equal("The account list could not be saved.", store.Add("b", "pw", out nr));
+            Assert.Equal("{\"plaetze\":[{\"nr\":1,\"login\":\"a\"}", File.ReadAllText(store.Path));
+            File.Delete(store.Path);
+
             Added(" " + thirty + " ", thirty);
             Directory.CreateDirectory(store.Path + ".new");
             Assert.Equal("The account list could not be saved.", store.Add("b", "pw", out nr));
