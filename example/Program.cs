@@ -16,7 +16,10 @@ namespace Seltevel.Launcher
                 Console.WriteLine(message ?? "Saved as number " + nr + ".");
             }
             else if (verb == "touch" && args.Length == 2) store.Touch(int.Parse(args[1]));
-            else if (verb == "remove" && args.Length == 2) store.Remove(int.Parse(args[1]));
+            else if (verb == "remove" && args.Length == 2)
+            {
+                if (!store.Remove(int.Parse(args[1]))) Console.WriteLine("The account list could not be saved.");
+            }
             else if (verb != "list")
             {
                 Console.WriteLine("Usage: list | add LOGIN PASSWORD | touch NR | remove NR");

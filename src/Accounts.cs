@@ -167,12 +167,13 @@ namespace Seltevel.Launcher
             return Write(accounts) ? null : "The account list could not be saved.";
         }
 
-        public void Remove(int nr)
+        // Returns false when the list could not be saved.
+        public bool Remove(int nr)
         {
             List<Account> accounts = Load();
             // An unknown number leaves the list unchanged, but the file is still rewritten.
             accounts.RemoveAll(delegate (Account a) { return a.Nr == nr; });
-            Write(accounts);
+            return Write(accounts);
         }
 
         public void Touch(int nr)
