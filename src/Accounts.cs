@@ -64,9 +64,8 @@ namespace Seltevel.Launcher
                 Dictionary<string, object> root = serializer.DeserializeObject(text) as Dictionary<string, object>;
                 object listRaw;
                 if (root == null || !root.TryGetValue("plaetze", out listRaw)) return accounts;
-                if (!(listRaw is System.Collections.IEnumerable)) return accounts;
+                if (!(listRaw is System.Collections.IEnumerable list)) return accounts;
 
-                System.Collections.IEnumerable list = listRaw as System.Collections.IEnumerable;
                 foreach (object item in list)
                 {
                     Dictionary<string, object> row = item as Dictionary<string, object>;
