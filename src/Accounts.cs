@@ -100,18 +100,18 @@ namespace Seltevel.Launcher
             return accounts;
         }
 
-        private static string Str(Dictionary<string, object> o, string key)
+        private static string Str(Dictionary<string, object> row, string key)
         {
             object value;
-            return (o.TryGetValue(key, out value) && value is string) ? (string)value : "";
+            return (row.TryGetValue(key, out value) && value is string) ? (string)value : "";
         }
 
-        private static int Int(Dictionary<string, object> o, string key, int fallback)
+        private static int Int(Dictionary<string, object> row, string key, int fallback)
         {
             object value;
             // Only a value the serializer returned as int counts. Any other type, such as a quoted
             // number, gives the fallback.
-            return (o.TryGetValue(key, out value) && value is int) ? (int)value : fallback;
+            return (row.TryGetValue(key, out value) && value is int) ? (int)value : fallback;
         }
 
         // Legt ein Konto an oder ersetzt dasselbe. Der erste freie Platz ist dabei die kleinste
